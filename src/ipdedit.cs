@@ -253,4 +253,51 @@ namespace IPDEditor
 		}
 	}
 
+	internal class IPDFile : IPDItem
+	{
+		public IPDHeader header;
+		public ArrayList names;
+
+		protected override void _Read(BinaryReader r)
+		{
+			header = new IPDHeader();
+			header.Read(r);
+
+			names = new ArrayList();
+			for(int i=0; i < header.ItemCount; i++)
+			{
+				IPDName n = new IPDName();
+				n.Read(r);
+				names.Add(n);
+			}
+
+			// A record's dbId is the index of its database's name.
+			while(r.BaseStream.Position < r.BaseStream.Length)
+			{
+				IPDDatabase db = new IPDDatabase();
+				db.Read(r);
+				((IPDName)names[db.dbId]).ipdDbs.Add(db);
+			}
+		}
+
+		protected override void _Write(BinaryWriter w)
+		{
+			header.ItemCount = names.Count;
+			header.Write(w);
+
+			foreach(IPDName n in names)
+			{
+				n.Write(w);
+			}
+
+			foreach(IPDName n in names)
+			{
+				foreach(IPDDatabase db in n.ipdDbs)
+				{
+					db.Write(w);
+				}
+			}
+		}
+	}
+
 }
