@@ -172,15 +172,15 @@ namespace IPDEditor
 			}
 
 			recLen = r.ReadInt32();
+			long end = r.BaseStream.Position + recLen;
 			Trace.Assert(recLen<128000);
 			dbver = r.ReadByte();
 			recHandle = r.ReadInt16();
 			uid = r.ReadBytes(4);
 
 			alFld = new ArrayList();
-			// Fields are read until the record ends at offset + recLen + 6, where 6 covers the
-			// 2-byte dbId and the 4-byte recLen, or until the stream ends.
-			while(r.BaseStream.CanRead && r.BaseStream.Position<r.BaseStream.Length && r.BaseStream.Position < offset+recLen+6)
+			// Fields are read until the record ends recLen bytes after recLen, or until the stream ends.
+			while(r.BaseStream.CanRead && r.BaseStream.Position<r.BaseStream.Length && r.BaseStream.Position < end)
 			{
 				IPDField f = new IPDField();
 				f.IsUnicode = this.IsUnicode;
