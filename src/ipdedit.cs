@@ -201,6 +201,11 @@ namespace IPDEditor
 
 			this.recLen = recLen;
 
+			if(dumb != null)
+			{
+				w.Write((short)-1);
+				w.Write(dumb);
+			}
 			w.Write(dbId);
 			w.Write(recLen);
 			w.Write(dbver);
@@ -248,7 +253,7 @@ namespace IPDEditor
 			{
 				case 0x01:
 				default:
-					return _enc.GetString(this.data);
+					return (IsUnicode ? Encoding.Unicode : _enc).GetString(this.data);
 			}
 		}
 	}

@@ -104,12 +104,14 @@ namespace IPDEditor
 			{
 				w.Write((short)-1);
 				w.Write(0);
-				Record(w, 0, 1, "wide field", "ab");
+				// Its fields are UTF-16: each ASCII letter is followed by a zero byte.
+				Record(w, 0, 1, "w\0i\0d\0e\0", "a\0b\0");
 				Record(w, 1, 2, "after");
 			});
 			string output;
-			Assert.Equal(0, Run(out output, path));
-			Assert.StartsWith("A: 1 records" + NL + "\trecHandle: 0x0001, uid: 0xA0B1C2D3, 2 fields.", output);
+			Assert.Equal(0, Run(out output, path, path + ".copy"));
+			Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(path + ".copy"));
+			Assert.StartsWith("A: 1 records" + NL + "\trecHandle: 0x0001, uid: 0xA0B1C2D3, 2 fields." + NL + "\t\t1: wide" + NL + "\t\t1: ab" + NL, output, StringComparison.Ordinal);
 			Assert.EndsWith("B: 1 records" + NL + "\trecHandle: 0x0002, uid: 0xA0B1C2D3, 1 fields." + NL + "\t\t1: after" + NL, output);
 		}
 	}
