@@ -11,7 +11,7 @@ using Microsoft.Win32;
 namespace IPDEditor
 {
 	/// <summary>
-	/// Base class for all IPD file klasses.
+	/// Base class for all IPD file classes.
 	/// </summary>
 	public class IPDItem
 	{
@@ -156,7 +156,7 @@ namespace IPDEditor
 
 		public ArrayList alFld;
 
-		private byte[] dumb;
+		private byte[] dummy;
 
 		protected override void _Read(BinaryReader r)
 		{
@@ -166,7 +166,7 @@ namespace IPDEditor
 			if(dbId == -1)
 			{
 				//dummy bytes
-				dumb = r.ReadBytes(4);
+				dummy = r.ReadBytes(4);
 				dbId = r.ReadInt16();
 				IsUnicode = true;
 			}
@@ -201,10 +201,10 @@ namespace IPDEditor
 
 			this.recLen = recLen;
 
-			if(dumb != null)
+			if(dummy != null)
 			{
 				w.Write((short)-1);
-				w.Write(dumb);
+				w.Write(dummy);
 			}
 			w.Write(dbId);
 			w.Write(recLen);
