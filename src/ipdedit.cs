@@ -74,7 +74,7 @@ namespace IPDEditor
 
 			// The item count is stored big-endian, so bytes 0x01 0x2C give 300; _Write emits it in
 			// the same order.
-			ItemCount = (Convert.ToInt32(r.ReadByte())<<8) + r.ReadByte();
+			ItemCount = (r.ReadByte()<<8) + r.ReadByte();
 
 			c = r.ReadByte();
 		}
@@ -82,14 +82,12 @@ namespace IPDEditor
 		protected override void _Write(System.IO.BinaryWriter w)
 		{
 			#region optim
-			char ca;
 			string s = IPDHeader.HeadSign;
 			// With ASCII characters each char writes one byte, so the signature length matches
 			// what _Read expects.
 			for(int i=0; i < s.Length; i++)
 			{
-				ca = s[i];
-				w.Write(ca);
+				w.Write(s[i]);
 			}
 			#endregion optim
 
@@ -132,12 +130,10 @@ namespace IPDEditor
 			w.Write((byte)(nameLen>>8));
 
 			#region optim
-			char ca;
 			string s = name;
 			for(int i=0; i < s.Length; i++)
 			{
-				ca = s[i];
-				w.Write(ca);
+				w.Write(s[i]);
 			}
 			#endregion
 
